@@ -30,7 +30,7 @@ internal static class SetupDiagnostics
     [DllImport("winmm.dll", CharSet = CharSet.Unicode)]
     private static extern uint midiOutGetDevCaps(UIntPtr device, ref OutCaps caps, uint size);
     [DllImport("msi.dll", CharSet = CharSet.Unicode)]
-    private static extern int MsiQueryProductState(string productCode);
+    internal static extern int MsiQueryProductState(string productCode);
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
     private static extern IntPtr OpenSCManager(string machine, string database, uint access);
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]

@@ -98,6 +98,15 @@ internal static class BundleRegistration
     }
 }
 
+internal interface IBundleRegistrationStore
+{
+    BundleVisibilityValue ReadComponent(string entry);
+    void WriteComponent(string entry, BundleVisibilityValue value);
+    BundleVisibilityValue ReadRecord(string entry);
+    void WriteRecord(string entry, BundleVisibilityValue value);
+    void DeleteRecord(string entry);
+}
+
 internal sealed class WindowsBundleRegistrationStore : IBundleRegistrationStore
 {
     const string UninstallRoot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
@@ -246,6 +255,14 @@ internal static class BundleUninstall
         // after a crash.
         return new ProcessStartInfo(Path.Combine(systemDirectory, "msiexec.exe"), "/x " + productCode + " /qn /norestart /L*V! \"" + logPath + "\"") { UseShellExecute = false, CreateNoWindow = true };
     }
+}
+
+internal interface IBundleUninstallRuntime
+{
+    bool ProductInstalled(string productCode);
+    bool ComponentPresent(string productCode);
+    bool DriverRestartPending();
+    int RunMsi(string productCode, string componentName, out string logPath);
 }
 
 internal sealed class WindowsBundleUninstallRuntime : IBundleUninstallRuntime
