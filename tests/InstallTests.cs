@@ -18,7 +18,10 @@ public class InstallTests : IDisposable
     {
         Directory.Delete(Path.GetDirectoryName(programs), true);
         Registry.CurrentUser.DeleteSubKeyTree(Program.MixEntry, false);
+        Registry.LocalMachine.DeleteSubKeyTree(LoopEntry, false);
+        Registry.LocalMachine.DeleteSubKeyTree(@"Software\Dravinix\S1MiniSetup\ComponentVisibility", false);
     }
+    const string LoopEntry = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + BundleUninstall.LoopProduct;
 
     static string OldConsole(string parent)
     {
@@ -41,7 +44,9 @@ public class InstallTests : IDisposable
     public void InstallMigratesTheOldConsoleRegistersAndRetiresIt()
     {
         var old = OldConsole(programs);
+        Registry.LocalMachine.CreateSubKey(LoopEntry).Dispose();
         Install();
+        using (var key = Registry.LocalMachine.OpenSubKey(LoopEntry)) Assert.Equal(1, key.GetValue("SystemComponent"));
         Assert.Equal("[ui]\r\nscale=2\r\n", File.ReadAllText(Path.Combine(Root, "obmetec.ini")));
         Assert.Contains("\"feedUrl\":\"https://kzt.dravinix.example/brands/obmetec/updates/latest.json\"", File.ReadAllText(Path.Combine(Root, "obmetec.update-settings.json")));
         Assert.Equal("song", File.ReadAllText(Path.Combine(Root, "Projects", "a.song")));
