@@ -14,7 +14,10 @@ internal static class MidiDriverSupport
             foreach (string name in services.GetSubKeyNames())
                 if (name.IndexOf("virtualmidi", StringComparison.OrdinalIgnoreCase) >= 0)
                     using (RegistryKey service = services.OpenSubKey(name))
-                        if (service != null && service.GetValue("DeleteFlag") is int && (int)service.GetValue("DeleteFlag") == 1) return true;
+                    {
+                        object flag = service == null ? null : service.GetValue("DeleteFlag");
+                        if (flag is int && (int)flag == 1) return true;
+                    }
         }
         return false;
     }

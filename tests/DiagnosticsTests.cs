@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Xunit;
 
 // A Studio One 7 host laid out in a temp folder; this test assembly carries FileVersion 7.0.1.0.
@@ -40,10 +39,7 @@ public class DiagnosticsTests : IDisposable
 
     string Report(string manifest = null) { return SetupDiagnostics.BuildReport(Host, AppData, manifest); }
 
-    string PatchHash()
-    {
-        using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(Host, "devices", "Mackie", "Control", "MackieControl.js")))).Replace("-", "").ToLowerInvariant();
-    }
+    string PatchHash() { return BrandInstallMigration.Hash(Path.Combine(Host, "devices", "Mackie", "Control", "MackieControl.js")); }
 
     [Fact]
     public void DiagnoseCommandReportsTheHostPatchesMappingsAndRemote()
