@@ -13,14 +13,15 @@ internal static class Program
     [STAThread]
     internal static int Main(string[] args)
     {
-        // Diagnostics is read-only and opens no window, so it answers before anything else.
-        if (args.Length >= 1 && args.Length <= 3 && args[0] == "--diagnose")
-        {
-            Console.Write(args.Length == 1 ? SetupDiagnostics.BuildReport() : SetupDiagnostics.BuildReport(args[1], null, args.Length == 3 ? File.ReadAllText(args[2]) : null));
-            return 0;
-        }
         try
         {
+            // Diagnostics is read-only and opens no window of its own, so it answers before the
+            // other commands; a manifest file that cannot be read fails with a message like them.
+            if (args.Length >= 1 && args.Length <= 3 && args[0] == "--diagnose")
+            {
+                Console.Write(args.Length == 1 ? SetupDiagnostics.BuildReport() : SetupDiagnostics.BuildReport(args[1], null, args.Length == 3 ? File.ReadAllText(args[2]) : null));
+                return 0;
+            }
             if (args.Length == 0) return Install();
             if (args.Length == 1 && args[0] == "--uninstall") return Uninstall();
             if (args.Length == 3 && args[0] == "--midi-helper" && (args[1] == "remove" || args[1] == "keep")) return MidiHelper(args[1] == "remove", args[2]);

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // A Studio One 7 host laid out in a temp folder; this test assembly carries FileVersion 7.0.1.0.
@@ -59,6 +61,9 @@ public class DiagnosticsTests : IDisposable
         Assert.Contains("[就绪] Control Extender 扩展", report);
         Assert.Contains("[已启用] Remote.networkServerEnabled=1", report);
         Assert.Contains("[已启用] Remote Control Support enabled=1", report);
+        // A manifest file that cannot be read ends with the program's message box and 1603, not a crash.
+        new Thread(() => { Form box; while ((box = Application.OpenForms.OfType<Form>().FirstOrDefault()) == null) Thread.Sleep(50); box.Invoke((Action)box.Close); }) { IsBackground = true }.Start();
+        Assert.Equal(1603, Program.Main(new[] { "--diagnose", Host, Path.Combine(top, "missing.txt") }));
     }
 
     [Fact]
