@@ -16,8 +16,8 @@ internal sealed class BundleVisibilityValue
         object copy = Value;
         // Arrays are cloned so that a saved record and the live value never share a mutable
         // buffer.
-        byte[] bytes = copy as byte[]; if (bytes != null) copy = (byte[])bytes.Clone();
-        else { string[] strings = copy as string[]; if (strings != null) copy = (string[])strings.Clone(); }
+        byte[] bytes = copy as byte[]; if (bytes != null) copy = bytes.Clone();
+        else { string[] strings = copy as string[]; if (strings != null) copy = strings.Clone(); }
         return new BundleVisibilityValue { KeyExists = KeyExists, HasValue = HasValue, Kind = Kind, Value = copy };
     }
 }
@@ -153,7 +153,7 @@ internal sealed class WindowsBundleRegistrationStore : IBundleRegistrationStore
         using (var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
         using (var key = hive.OpenSubKey(UninstallRoot + product, true)) {
             if (key == null) throw new IOException("MIDI 组件卸载入口在处理时发生变化。");
-            WriteComponentFields(key, value); return;
+            WriteComponentFields(key, value);
         }
     }
     internal static void WriteComponentFields(RegistryKey key, BundleVisibilityValue value)
