@@ -50,14 +50,14 @@ internal sealed class OwnerUninstallContext
             byte[] bytes=Convert.FromBase64String(encoded); if (bytes.Length>32768) throw new InvalidDataException("卸载授权上下文过大。");
             var serializer=new JavaScriptSerializer {MaxJsonLength=32768,RecursionLimit=8};
             // The strict UTF-8 decoder throws on invalid bytes instead of substituting characters.
-            var payload=serializer.DeserializeObject(new UTF8Encoding(false,true).GetString(bytes)) as Dictionary<string,object>; object v,b,s,r,i,t,h; long at;
+            var payload=serializer.DeserializeObject(new UTF8Encoding(false,true).GetString(bytes)) as Dictionary<string,object>; object schema,brand,userSid,installRoot,requesterId,startedTicks,hash; long ticks;
             // Every field must be present with the exact type; schema 1 is the only accepted
             // version, and the hash must be 64 lowercase hex characters to match Hash output.
-            if (payload==null || !payload.TryGetValue("schema",out v) || !(v is int) || (int)v!=1 || !payload.TryGetValue("brand",out b) || !(b is string) || !payload.TryGetValue("userSid",out s) || !(s is string) || !payload.TryGetValue("installRoot",out r) || !(r is string) || !ConstrainedRoot((string)b,(string)r) || !payload.TryGetValue("requesterId",out i) || !(i is int) || (int)i<=0 || !payload.TryGetValue("requesterStartedUtcTicks",out t) || !(t is string) || !long.TryParse((string)t,out at) || at<=0 || !payload.TryGetValue("executableSha256",out h) || !(h is string) || !Regex.IsMatch((string)h,@"\A[0-9a-f]{64}\z")) throw new InvalidDataException("卸载授权上下文无效。");
+            if (payload==null || !payload.TryGetValue("schema",out schema) || !(schema is int) || (int)schema!=1 || !payload.TryGetValue("brand",out brand) || !(brand is string) || !payload.TryGetValue("userSid",out userSid) || !(userSid is string) || !payload.TryGetValue("installRoot",out installRoot) || !(installRoot is string) || !ConstrainedRoot((string)brand,(string)installRoot) || !payload.TryGetValue("requesterId",out requesterId) || !(requesterId is int) || (int)requesterId<=0 || !payload.TryGetValue("requesterStartedUtcTicks",out startedTicks) || !(startedTicks is string) || !long.TryParse((string)startedTicks,out ticks) || ticks<=0 || !payload.TryGetValue("executableSha256",out hash) || !(hash is string) || !Regex.IsMatch((string)hash,@"\A[0-9a-f]{64}\z")) throw new InvalidDataException("卸载授权上下文无效。");
             // A SID string that parses but is not in canonical form is refused, so UserSid always
             // compares ordinally against token SIDs.
-            string canonicalSid=new SecurityIdentifier((string)s).Value; if (!string.Equals(canonicalSid,(string)s,StringComparison.Ordinal)) throw new InvalidDataException("卸载授权用户无效。");
-            return new OwnerUninstallContext {Brand=(string)b,UserSid=canonicalSid,InstallRoot=Path.GetFullPath((string)r).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar),RequesterId=(int)i,RequesterStartedUtcTicks=at,ExecutableSha256=(string)h};
+            string canonicalSid=new SecurityIdentifier((string)userSid).Value; if (!string.Equals(canonicalSid,(string)userSid,StringComparison.Ordinal)) throw new InvalidDataException("卸载授权用户无效。");
+            return new OwnerUninstallContext {Brand=(string)brand,UserSid=canonicalSid,InstallRoot=Path.GetFullPath((string)installRoot).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar),RequesterId=(int)requesterId,RequesterStartedUtcTicks=ticks,ExecutableSha256=(string)hash};
         }
         catch(FormatException ex) { throw new InvalidDataException("卸载授权上下文编码无效。", ex); }
         catch(ArgumentException ex) { throw new InvalidDataException("卸载授权上下文无效。", ex); }
