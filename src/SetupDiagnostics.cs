@@ -78,7 +78,6 @@ internal static class SetupDiagnostics
         // parameterless overload passes.
         if (string.IsNullOrEmpty(appDataRoot))
             appDataRoot = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        string roaming = appDataRoot;
         TrySection(report, "Studio One 宿主与设备配置", () =>
         {
             // An explicit hostRoot replaces discovery entirely; only that one folder is checked,
@@ -92,7 +91,7 @@ internal static class SetupDiagnostics
             {
                 // Each host is wrapped separately so one unreadable installation does not hide the
                 // others found by discovery.
-                try { ReportHost(report, root, roaming, expectedHashes); }
+                try { ReportHost(report, root, appDataRoot, expectedHashes); }
                 catch (Exception ex) { report.AppendLine("[异常] 宿主 " + root + "：" + ex.Message); }
             }
         });
